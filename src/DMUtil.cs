@@ -80,9 +80,10 @@ namespace DorleRa
 			return iPressed;
 		}
 
+		//The content is the e-mail's subject too
 		public static void EmailTaskDialog(string sProgramName, string sInstruction, string sContent, string sBody)
 		{
-			EmailTaskDialog(sProgramName, sInstruction, sContent, sInstruction, sBody);
+			EmailTaskDialog(sProgramName, sInstruction, sContent, sContent, sBody);
 		}
 
 		public static void EmailTaskDialog(string sProgramName, string sInstruction, string sContent, string sSubject, string sBody)

@@ -17,7 +17,7 @@ namespace DorleRa
 		internal static AuthorEncryptionKey key = new AuthorEncryptionKey("<ENCRYPTION_KEY_ID>", "<AUTHOR_ENCRYPTION_KEY>");
 
 		internal string sAppDataFloatingLicense;
-		private string sAppDataLicense;
+		internal string sAppDataLicense;
 		private List<SystemIdentifierAlgorithm> identifierAlgorithms;
 
 		public ProtectionPLUSLicense(string sProgramName)
