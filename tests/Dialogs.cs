@@ -18,6 +18,7 @@ namespace DorleRa.Tests
 		private readonly List<KeyValuePair<string, Queue<Action<Form>>>> answers = new List<KeyValuePair<string, Queue<Action<Form>>>>();
 		private readonly Timer timer = new Timer { Interval = 100 };
 		private Form lastAnswered;
+		private int iTicksWaited;
 
 		public readonly List<string> Said = new List<string>();
 
@@ -57,10 +58,12 @@ namespace DorleRa.Tests
 		private void AnswerTopDialog()
 		{
 			Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
-			if (form == null || form == lastAnswered)
+			//A dialog still open three seconds after its answer is answered again, so that a broken job fails and does not hang
+			if (form == null || (form == lastAnswered && ++iTicksWaited < 30))
 				return;
 
 			lastAnswered = form;
+			iTicksWaited = 0;
 			string sText = string.Join("\n", Descendants(form).Select(TextOf));
 			Said.Add(sText);
 			Queue<Action<Form>> queue = answers.Where(a => sText.Contains(a.Key) && a.Value.Count > 0).Select(a => a.Value).FirstOrDefault();
