@@ -59,6 +59,7 @@ namespace DorleRa
 				FlowLayoutPanel panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(10) };
 				panel.Controls.Add(new Label { Text = sInstruction, AutoSize = true, MaximumSize = new Size(460, 0), Font = new Font(dialog.Font.FontFamily, 11, FontStyle.Bold) });
 				panel.Controls.Add(new Label { Text = sContent, AutoSize = true, MaximumSize = new Size(460, 0), Margin = new Padding(3, 8, 3, 12) });
+				dialog.Controls.Add(panel);
 
 				string[] asButtons = { sButton1, sButton2, sButton3, sButton4 };
 				for (int i = 0; i < asButtons.Length; i++)
@@ -71,10 +72,12 @@ namespace DorleRa
 					button.Click += (sender, e) => { iPressed = iButton; dialog.Close(); };
 					panel.Controls.Add(button);
 					if (iButton == iDefault)
+					{
 						dialog.AcceptButton = button;
+						dialog.ActiveControl = button;
+					}
 				}
 
-				dialog.Controls.Add(panel);
 				Application.ShowModalDialog(dialog);
 			}
 			return iPressed;
