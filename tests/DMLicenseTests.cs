@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -41,32 +40,22 @@ namespace DorleRa.Tests
 			Assert.True(dialogs.Saw("Safety License Has Expired"));
 		}
 
-		[Fact]
-		public void Activate_DialogHandsTheEntryToBtnActivateClickAndKeepsTheEmail()
-		{
-			dialogs.Answer("Activation password:", Dialogs.Enter("NOT-A-CODE", "", "me@example.com"));
-
-			DMLicense.Activate(sProgram);
-
-			Assert.True(dialogs.Saw("Invalid License ID"));
-			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\DorleRa"))
-				Assert.Equal("me@example.com", key.GetValue("email"));
-		}
-
 		[Theory]
 		[InlineData("", "", "Copy your license ID", "textLicenseCode")]
 		[InlineData("12345", "", "Activation Password Needed", "textPassword")]
 		[InlineData("12345", "secret", "Error 9102, extended error 5008", "textLicenseCode")]
 		[InlineData("NOT-A-CODE", "", "Invalid License ID", "textLicenseCode")]
-		public void Activate_FailedEntry_SaysWhyFocusesTheBoxToMendAndInstallsNoLicense(string sLicenseID, string sPassword, string sMessage, string sFocused)
+		public void Activate_DialogHandsTheEntryToBtnActivateClick_WhichSaysWhyItFailedAndKeepsTheEmail(string sLicenseID, string sPassword, string sMessage, string sFocused)
 		{
 			string sFocusedAfter = null;
-			dialogs.Answer("Activation password:", Dialogs.Enter(sLicenseID, sPassword), form => { sFocusedAfter = form.ActiveControl.Name; form.Close(); });
+			dialogs.Answer("Activation password:", Dialogs.Enter(sLicenseID, sPassword, "me@example.com"), form => { sFocusedAfter = form.ActiveControl.Name; form.Close(); });
 
 			DMLicense.Activate(sProgram);
 
 			Assert.True(dialogs.Saw(sMessage));
 			Assert.Equal(sFocused, sFocusedAfter);
+			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\DorleRa"))
+				Assert.Equal("me@example.com", key.GetValue("email"));
 			Assert.Equal("DEMO", CheckError());
 		}
 
