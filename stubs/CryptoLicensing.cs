@@ -77,10 +77,11 @@ namespace LogicNP.CryptoLicensing
 				return false;
 
 			string sToday = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-			if (!UsedDays().Contains(sToday))
+			string[] asUsed = UsedDays();
+			if (!asUsed.Contains(sToday))
 			{
 				using (RegistryKey key = Storage())
-					key.SetValue("UsedDays", string.Join(";", UsedDays().Concat(new[] { sToday })));
+					key.SetValue("UsedDays", string.Join(";", asUsed.Concat(new[] { sToday })));
 			}
 			return true;
 		}
