@@ -8,7 +8,6 @@ using LogicNP.CryptoLicensing;
 using Bricscad.ApplicationServices;
 using System.Reflection;
 
-using System.ComponentModel; 
 using System.Windows.Forms;
 using Application = Bricscad.ApplicationServices.Application;
 using LicenseStatus = LogicNP.CryptoLicensing.LicenseStatus;
