@@ -211,7 +211,6 @@ namespace DorleRa
 							string sPollLoadCertError = "";
 							if (System.IO.File.Exists(pp.sAppDataFloatingLicense))
 							{
-								NetworkSessionCertificate cert = new NetworkSessionCertificate(ProtectionPLUSLicense.key, pp.sAppDataFloatingLicense, true, true);
 								session = new NetworkSession(ProtectionPLUSLicense.key, true, true
 									, new List<SystemIdentifierAlgorithm>(new SystemIdentifierAlgorithm[] { new NicIdentifierAlgorithm(), new ComputerNameIdentifierAlgorithm(), new HardDiskVolumeSerialIdentifierAlgorithm() })
 									, pp.sAppDataFloatingLicense, true);
@@ -859,7 +858,6 @@ namespace DorleRa
 				//Gives me a chance to load the session
 				if (System.IO.File.Exists(pp.sAppDataFloatingLicense))
 				{
-					NetworkSessionCertificate cert = new NetworkSessionCertificate(ProtectionPLUSLicense.key, pp.sAppDataFloatingLicense, true, true);
 					session = new NetworkSession(ProtectionPLUSLicense.key, true, true
 						, new List<SystemIdentifierAlgorithm>(new SystemIdentifierAlgorithm[] { new NicIdentifierAlgorithm(), new ComputerNameIdentifierAlgorithm(), new HardDiskVolumeSerialIdentifierAlgorithm() })
 						, pp.sAppDataFloatingLicense, true);
